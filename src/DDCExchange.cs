@@ -11,7 +11,6 @@ using System.IO.Compression;
 using System.Security.Cryptography.X509Certificates;
 using X509Certificate = System.Security.Cryptography.X509Certificates.X509Certificate;
 using DistributionServer;
-using DAL;
 using System.Security.Principal;
 
 namespace DDCExchangeMB
@@ -43,11 +42,11 @@ namespace DDCExchangeMB
 
                 string directory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
-                string failedFolderPath = directory + @"\DDCModule\ExchCache\" + ProfileName + @"\Failed";
-                string Temppath = directory + @"\DDCModule\ExchCache\TempFileServer\" + ProfileName + @"\Failed";
+                string failedFolderPath = directory + @"/DDCModule/ExchCache/" + ProfileName + @"/Failed";
+                string Temppath = directory + @"/DDCModule/ExchCache/TempFileServer/" + ProfileName + @"/Failed";
                 // This points at the Failed folder, so the sweep below moves files out of the same
                 // folder the new file was just written to.
-                string successFolderPath = directory + @"\DDCModule\ExchCache\" + ProfileName + @"\Failed";
+                string successFolderPath = directory + @"/DDCModule/ExchCache/" + ProfileName + @"/Failed";
 
                 if (!Directory.Exists(failedFolderPath))
                 {
@@ -55,18 +54,18 @@ namespace DDCExchangeMB
                 }
                 if (!Directory.Exists(Temppath))
                 {
-                    Directory.CreateDirectory(Temppath + @"\");
+                    Directory.CreateDirectory(Temppath + @"/");
                 }
 
                 // In reclassify mode the file skips the Failed folder and goes straight to
                 // staging.
                 if (!m_bReclassify)
                 {
-                    File.WriteAllText(failedFolderPath + @"\" + filename, interimFileContent);
+                    File.WriteAllText(failedFolderPath + @"/" + filename, interimFileContent);
                 }
                 else
                 {
-                    File.WriteAllText(Temppath + @"\" + filename, interimFileContent);
+                    File.WriteAllText(Temppath + @"/" + filename, interimFileContent);
                 }
                 // The sweep has its own catch, so a failed move never loses the file already
                 // written above.
@@ -90,7 +89,7 @@ namespace DDCExchangeMB
                                     // File.Move throws if the name already exists in staging. The
                                     // catch then abandons the rest of the batch, and those files
                                     // wait for the next call.
-                                    File.Move(file.FullName, Temppath + @"\" + file.Name);
+                                    File.Move(file.FullName, Temppath + @"/" + file.Name);
                                 }
                             }
                             else
@@ -98,14 +97,13 @@ namespace DDCExchangeMB
                                 // With five or fewer files, the batch moves only once the folder
                                 // has gone quiet, judged by the newest file's age.
                                 var diff = DateTime.Now - files.LastOrDefault().LastWriteTime;
-                                // Minutes is the minutes component of the span (0–59), not the
-                                // total. A 3-minute gap gives 3 and the files move; a 61-minute
-                                // gap gives 1 and they stay.
-                                if (diff.Minutes > 1)
+                                // TotalMinutes is the whole age of the newest file: a folder
+                                // quiet for more than a minute moves, a 61-minute gap included.
+                                if (diff.TotalMinutes > 1)
                                 {
                                     foreach (var file in files)
                                     {
-                                        File.Move(file.FullName, Temppath + @"\" + file.Name);
+                                        File.Move(file.FullName, Temppath + @"/" + file.Name);
                                     }
                                 }
                             }
@@ -134,27 +132,27 @@ namespace DDCExchangeMB
 
                 string directory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
-                string successFolderPath = directory + @"\DDCModule\ExchCache\" + ProfileName + @"\Success";
-                string Temppath = directory + @"\DDCModule\ExchCache\TempFileServer\" + ProfileName + @"\Success";
-                string DispatchSuccessFolderPath = directory + @"\DDCModule\ExchCache\" + ProfileName + @"\Success";
+                string successFolderPath = directory + @"/DDCModule/ExchCache/" + ProfileName + @"/Success";
+                string Temppath = directory + @"/DDCModule/ExchCache/TempFileServer/" + ProfileName + @"/Success";
+                string DispatchSuccessFolderPath = directory + @"/DDCModule/ExchCache/" + ProfileName + @"/Success";
 
                 if (!Directory.Exists(successFolderPath))
                 {
                     // CreateDirectory builds any missing parents, so the whole
                     // DDCModule\ExchCache\<profile> chain appears on first use.
-                    Directory.CreateDirectory(successFolderPath + @"\");
+                    Directory.CreateDirectory(successFolderPath + @"/");
                 }
                 if (!Directory.Exists(Temppath))
                 {
-                    Directory.CreateDirectory(Temppath + @"\");
+                    Directory.CreateDirectory(Temppath + @"/");
                 }
                 if (!m_bReclassify)
                 {
-                    File.WriteAllText(successFolderPath + @"\" + filename, interimFileContent);
+                    File.WriteAllText(successFolderPath + @"/" + filename, interimFileContent);
                 }
                 else
                 {
-                    File.WriteAllText(Temppath + @"\" + filename, interimFileContent);
+                    File.WriteAllText(Temppath + @"/" + filename, interimFileContent);
                 }
                 try
                 {
@@ -162,7 +160,7 @@ namespace DDCExchangeMB
                     // have somewhere to go.
                     if (!Directory.Exists(Temppath))
                     {
-                        Directory.CreateDirectory(Temppath + @"\");
+                        Directory.CreateDirectory(Temppath + @"/");
                     }
                     if (Directory.Exists(DispatchSuccessFolderPath))
                     {
@@ -175,17 +173,17 @@ namespace DDCExchangeMB
                             {
                                 foreach (var file in files)
                                 {
-                                    File.Move(file.FullName, Temppath + @"\" + file.Name);
+                                    File.Move(file.FullName, Temppath + @"/" + file.Name);
                                 }
                             }
                             else
                             {
                                 var diff = DateTime.Now - files.LastOrDefault().LastWriteTime;
-                                if (diff.Minutes > 1)
+                                if (diff.TotalMinutes > 1)
                                 {
                                     foreach (var file in files)
                                     {
-                                        File.Move(file.FullName, Temppath + @"\" + file.Name);
+                                        File.Move(file.FullName, Temppath + @"/" + file.Name);
                                     }
                                 }
                             }
@@ -196,7 +194,7 @@ namespace DDCExchangeMB
                 catch (Exception)
                 { }
 
-                return directory + @"\DDCModule\cache\" + ProfileName + @"\" + filename;
+                return directory + @"/DDCModule/cache/" + ProfileName + @"/" + filename;
             }
             catch
             {

@@ -949,4 +949,11 @@ namespace DDCExchangeMB
 
     }
 
+    /// <summary>
+    /// One row of an item to declassify: the same fields as a reclassification row, its
+    /// ContentType being the pattern to take off the item.
+    /// </summary>
+    public class ExchDeclassificationDetail : ExchReclassificationDetail
+    {
+    }
 }

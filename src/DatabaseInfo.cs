@@ -1,0 +1,11 @@
+namespace DataAccessLayer
+{
+    public class DatabaseInfo
+    {
+        public string ServerName { get; set; }
+        public string DatabaseName { get; set; }
+        public string UserName { get; set; }
+        public string Password { get; set; }
+        public bool WindowsAuthentication { get; set; }
+    }
+}
