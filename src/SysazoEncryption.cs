@@ -45,7 +45,7 @@ namespace DDCExchangeMB
                     Int32 iVal = Convert.ToInt32(ix);
                     iVal = iVal ^ 9000;
                     Byte[] binput = new byte[] { (Byte)iVal };
-                    byte[] bOutput = Encoding.Convert(Encoding.Default, Encoding.Unicode, binput);
+                    byte[] bOutput = Encoding.Convert(Encoding.Latin1, Encoding.Unicode, binput);
                     dest.Append(Convert.ToChar(bOutput[0]));
                 }
             }

@@ -175,7 +175,7 @@ namespace DDCExchangeMB.Tests
         [Fact]
         public void StoredPasswords_DecodeToWhatWasEncoded_AndPlainOnesStayAsTheyAre()
         {
-            Assert.Equal("Pa55word!", SysazoEncryption.DecryptString(SysazoEncryption.EncryptString("Pa55word!")));
+            Assert.Equal("Pa55wörd!", SysazoEncryption.DecryptString(SysazoEncryption.EncryptString("Pa55wörd!")));
             Assert.Equal("secret", SysazoEncryption.DecryptString("secret"));
         }
     }
