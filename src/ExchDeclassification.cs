@@ -878,7 +878,8 @@ namespace DDCExchangeMB
                 string dbCstring = ObjProfile.DBConnectionString.ToString();
                 string[] tagvalue = Regex.Split(dbCstring, "</");
                 // Five pieces are indexed before the length check. Fewer pieces throw
-                // IndexOutOfRangeException, which the empty catch turns into a false result.
+                // IndexOutOfRangeException, which the catch turns into a false result with the
+                // reason in ErrorString.
                 string Servername = Regex.Split(tagvalue[0], ">").LastOrDefault();
                 string DBname = Regex.Split(tagvalue[1], ">").LastOrDefault();
                 string UserName = Regex.Split(tagvalue[2], ">").LastOrDefault();
@@ -903,7 +904,7 @@ namespace DDCExchangeMB
                     bReturn = true;
                 }
             }
-            catch (Exception) { }
+            catch (Exception ex) { ErrorString = ex.Message; }
             return bReturn;
         }
 

@@ -366,10 +366,12 @@ namespace DDCExchangeMB
             }
             catch (Exception ex)
             {
+                ErrorString = ex.Message;
+                WriteErrorLog(ex.Message);
             }
 
-            // Exceptions inside the main block are swallowed, so this line is logged even when
-            // processing stopped part way.
+            // An exception inside the main block is left in ErrorString, and this line is logged
+            // even when processing stopped part way.
             WriteErrorLog("Finish Reclassification......");
 
         }
@@ -428,8 +430,8 @@ namespace DDCExchangeMB
 
         /// <summary>
         /// Writes one error row per distinct GUID in the list, using the first item of each GUID.
-        /// All rows share the same message and timestamp format. Any exception is swallowed, so a
-        /// failed insert is not reported.
+        /// All rows share the same message and timestamp format. Any exception is logged and
+        /// swallowed, so a failed insert does not end the run.
         /// </summary>
         public void InsertReItemFailedInformation(int iProfileID, List<ExchReclassificationDetail> pExchDeclassificationDetail, string ErrorMSG)
         {
@@ -504,8 +506,9 @@ namespace DDCExchangeMB
 
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                WriteErrorLog("Function Name : InsertReItemFailedInformation , Error :" + ex.Message);
             }
         }
 
@@ -616,7 +619,7 @@ namespace DDCExchangeMB
         /// Parses the connection string by splitting on "&lt;/" and taking the text after the last
         /// "&gt;" in each piece. For example, "&lt;s&gt;A&lt;/s&gt;&lt;d&gt;B&lt;/d&gt;" gives "A"
         /// from piece 0 and "B" from piece 1. Five pieces are indexed before the length check, so
-        /// shorter input throws and returns false without logging.
+        /// shorter input throws and returns false with the reason in ErrorString.
         /// </summary>
         private bool ReadDBInfo(Profile ObjProfile)
         {
@@ -653,8 +656,9 @@ namespace DDCExchangeMB
                     bResult = true;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                ErrorString = ex.Message;
             }
 
             return bResult;

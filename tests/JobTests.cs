@@ -106,6 +106,12 @@ namespace DDCExchangeMB.Tests
                 // A later scan in the same process writes to its own folder again.
                 DDCExchange.CommitToFileSuccess("<later/>", ".exch", id.ToString());
                 Assert.Single(Directory.GetFiles(success));
+
+                // A database failure part way ends the run with its reason.
+                site.Sql("DROP TABLE tblExchErrorInfo");
+                ExchReclassification failed = new ExchReclassification();
+                failed.StartReclassification(site.Profile(id), new List<ExchReclassificationDetail> { TestSite.Detail<ExchReclassificationDetail>("item-1") }, "");
+                Assert.Contains("tblExchErrorInfo", failed.ErrorString);
             }
         }
 
