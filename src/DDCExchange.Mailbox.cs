@@ -245,7 +245,7 @@ namespace DDCExchangeMB
             }
         }
 
-        public void WriteErrorLog(string sMessage)
+        public static void WriteErrorLog(string sMessage)
         {
             WriteLog("ExchErrorLog.txt", sMessage);
         }

@@ -117,7 +117,7 @@ namespace DDCExchangeMB
             }
             catch (Exception ex)
             {
-                WriteLog("ExchErrorLog.txt", "Function Name : CommitToFileFailed , Error :" + ex.Message);
+                WriteErrorLog("Function Name : CommitToFileFailed , Error :" + ex.Message);
             }
 
         }
