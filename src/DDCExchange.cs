@@ -246,35 +246,6 @@ namespace DDCExchangeMB
         private static ExtendedPropertyDefinition SysazoItem = new ExtendedPropertyDefinition(new Guid("{00020329-0000-0000-C000-000000000046}"), "lp_ddc", MapiPropertyType.String);
         private static ExtendedPropertyDefinition Lepidecheck = new ExtendedPropertyDefinition(new Guid("{00020329-0000-0000-C000-000000000046}"), "PCHK", MapiPropertyType.String);
         #endregion End Global Variables
-        private static bool IsNonZero1(byte b)
-        {
-            return b != 0;
-        }
-
-        private static bool IsNonZero2(byte b)
-        {
-            return b != 0;
-        }
-
-        private static bool IsNonZero3(byte b)
-        {
-            return b != 0;
-        }
-
-        private static bool IsNonZero4(byte b)
-        {
-            return b != 0;
-        }
-
-        private static bool IsNonZero5(byte b)
-        {
-            return b != 0;
-        }
-
-        private static bool IsNonZero6(byte b)
-        {
-            return b != 0;
-        }
         public class Users
         {
             public string Email { get; set; }
