@@ -88,11 +88,10 @@ namespace DDCExchangeMB
                 {
                     return;
                 }
-                bool bDbStatus = false;
                 // The database settings come from the profile's connection string. Every later
                 // database write, including the failure rows, depends on m_DBInfo being filled
                 // here.
-                bDbStatus = ReadDBInfo(Objprofile);
+                bool bDbStatus = ReadDBInfo(Objprofile);
 
                 if (!bDbStatus)
                 {
@@ -102,9 +101,9 @@ namespace DDCExchangeMB
                 }
                 DDEngine.DataDiscovery objDDEngine = new DDEngine.DataDiscovery(Objprofile);
 
-                int iExchangeSchema = 4;
+                int iExchangeSchema = (int)ExchangeVersion.Exchange2013;
 
-                string sServer = string.Empty;
+                string sServerError = string.Empty;
                 string sUserName = Objprofile.Dataset.Username;
                 string sPwd = string.Empty;
                 // The stored password may be encrypted or plain. If decryption throws or yields an
@@ -123,62 +122,57 @@ namespace DDCExchangeMB
                 }
 
                 string sExchangeURL = string.Empty;
-                string sMailboxName = string.Empty;
+                string sMailboxServer = string.Empty;
                 string sMailboxType = Objprofile.Dataset.MailboxType;
                 // The component name is lower-cased before the comparison below, so the profile's
                 // casing does not matter.
                 string sComponentType = Objprofile.Dataset.Component.ToLower();
 
-                bool bIsOnPremise = true;
-
-                string exporuttostart = string.Empty;
+                bool bIsExchangeOnline = true;
                 // For this component the flag is set to false, and that value is passed to the EWS
                 // and PowerShell lookups below. A non-"exchange onpremise" component takes the
                 // else branch: it keeps the flag true and uses the tenant region as the service
                 // URL.
                 if (sComponentType == "exchange onpremise")
                 {
-                    bIsOnPremise = false;
+                    bIsExchangeOnline = false;
                     sExchangeURL = Objprofile.Dataset.Sharefolders[0].Server;
-                    sMailboxName = getHostName(sExchangeURL);
+                    sMailboxServer = getHostName(sExchangeURL);
 
                     // Host name resolution is tried first. If it gives nothing, EWS is probed with
                     // schema 4 and then with schema 1. When the second probe succeeds, schema 1 is
                     // kept for the logon below.
-                    if (sMailboxName == "")
+                    if (sMailboxServer == "")
                     {
-                        sMailboxName = GetServerNameUsingEWS(sUserName, sPwd, sExchangeURL, bIsOnPremise, iExchangeSchema, ref sServer);
+                        sMailboxServer = GetServerNameUsingEWS(sUserName, sPwd, sExchangeURL, bIsExchangeOnline, iExchangeSchema, ref sServerError);
 
-                        if (sMailboxName == "")
+                        if (sMailboxServer == "")
                         {
-                            sMailboxName = GetServerNameUsingEWS(sUserName, sPwd, sExchangeURL, bIsOnPremise, 1, ref sServer);
+                            sMailboxServer = GetServerNameUsingEWS(sUserName, sPwd, sExchangeURL, bIsExchangeOnline, (int)ExchangeVersion.Exchange2010, ref sServerError);
 
 
-                            if (sMailboxName != "")
+                            if (sMailboxServer != "")
                             {
-                                iExchangeSchema = 1;
+                                iExchangeSchema = (int)ExchangeVersion.Exchange2010;
                             }
                         }
                     }
 
-                    if (sMailboxName == "")
+                    if (sMailboxServer == "")
                     {
-                        string strErrorMessage = string.Empty;
-                        strErrorMessage = "The server is not operational.";
-
-                        ErrorString = strErrorMessage;
-                        WriteErrorLog(strErrorMessage);
+                        ErrorString = "The server is not operational.";
+                        WriteErrorLog(ErrorString);
 
                         InsertFailedInformation(Objprofile.ProfileID, pExchDeclassificationDetail, ErrorString);
 
                         return;
                     }
 
-                    // sServer is passed by ref and receives the server's error text when the
+                    // sServerError is passed by ref and receives the server's error text when the
                     // PowerShell call fails. If both the version and that text are empty, nothing
                     // is known about the failure, so a PowerShell version problem is reported.
-                    string sPsVersion = GetExchangeServerDetailsUsingPs(sMailboxName, sUserName, sPwd, false, ref sServer);
-                    if (sPsVersion == "" && sServer == "")
+                    string sPsVersion = GetExchangeServerDetailsUsingPs(sMailboxServer, sUserName, sPwd, false, ref sServerError);
+                    if (sPsVersion == "" && sServerError == "")
                     {
                         this.ErrorString = "Please update the version of powershell.";
                         return;
@@ -188,17 +182,17 @@ namespace DDCExchangeMB
                         // Known server error texts are mapped to user-facing messages. Anything
                         // unrecognised falls back to the "services are running" message. This path
                         // only logs and returns, with no failure rows written.
-                        if (sServer != "")
+                        if (sServerError != "")
                         {
-                            if (sServer.StartsWith("The response received from the service didn't contain valid XML", StringComparison.OrdinalIgnoreCase))
+                            if (sServerError.StartsWith("The response received from the service didn't contain valid XML", StringComparison.OrdinalIgnoreCase))
                             {
                                 ErrorString = "Please make sure all exchange server services are running.";
                             }
-                            else if (sServer.Contains("The user name or password is incorrect."))
+                            else if (sServerError.Contains("The user name or password is incorrect."))
                             {
                                 ErrorString = "The user name or password is incorrect";
                             }
-                            else if (sServer.Contains("configuration for accessing the computer is correct"))
+                            else if (sServerError.Contains("configuration for accessing the computer is correct"))
                             {
                                 ErrorString = "The server is not operational.";
                             }
@@ -215,15 +209,15 @@ namespace DDCExchangeMB
                     // two characters before integer conversion. For example, "Version 1500" gives
                     // 15, which is then mapped to an EWS schema. A token of two characters or
                     // fewer leaves the schema unchanged.
-                    string[] arrstr1 = sPsVersion.Split(' ');
-                    if (arrstr1.Count() >= 2)
+                    string[] arrDetailsOfExchange = sPsVersion.Split(' ');
+                    if (arrDetailsOfExchange.Count() >= 2)
                     {
-                        if(arrstr1[1].Length > 2)
-                            iExchangeSchema = GetExchangeServerSchema(Convert.ToInt32(arrstr1[1].Substring(0, arrstr1[1].Length - 2)));
+                        if(arrDetailsOfExchange[1].Length > 2)
+                            iExchangeSchema = GetExchangeServerSchema(Convert.ToInt32(arrDetailsOfExchange[1].Substring(0, arrDetailsOfExchange[1].Length - 2)));
                     }
                     if (sPsVersion == "")
                     {
-                        iExchangeSchema = 4;
+                        iExchangeSchema = (int)ExchangeVersion.Exchange2013;
                     }
 
                 }
@@ -239,22 +233,22 @@ namespace DDCExchangeMB
                 // to every HTTPS connection in the process, not just this service.
                 System.Net.ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(ValidationCallbackHelper.CertificateValidationCallBack);
 
-                ServiceDialog EditProfile = new ServiceDialog();
+                ServiceDialog objServiceDialog = new ServiceDialog();
                 if (xService != null)
                 {
-                    EditProfile.CurrentService = xService;
+                    objServiceDialog.CurrentService = xService;
                 }
 
                 if (appSetting != null)
                 {
-                    EditProfile.CurrentAppSettings = appSetting;
+                    objServiceDialog.CurrentAppSettings = appSetting;
                 }
 
                 try
                 {
                     // A logon failure ends the run. Failure rows are written only for the two
                     // recognised messages; every other logon error is only logged.
-                    EditProfile.OnstartLogon(sUserName, sPwd, sExchangeURL, iExchangeSchema);
+                    objServiceDialog.OnstartLogon(sUserName, sPwd, sExchangeURL, iExchangeSchema);
                 }
                 catch (Exception ex)
                 {
@@ -274,38 +268,36 @@ namespace DDCExchangeMB
                     WriteErrorLog("Logon Failed due to Error :" + ex.Message);
                     return;
                 }
-                xService = EditProfile.CurrentService;
+                xService = objServiceDialog.CurrentService;
                 int MajorVersion = xService.ServerInfo.MajorVersion;
-                appSetting = EditProfile.CurrentAppSettings;
+                appSetting = objServiceDialog.CurrentAppSettings;
                 // While the flag is true, the back-end server name is always taken from the
                 // X-BEServer response header. If the header is missing, the dictionary lookup
                 // throws, and that is recorded as a failure for all rows.
-                if (bIsOnPremise)
+                if (bIsExchangeOnline)
                 {
                     try
                     {
-                        System.Collections.Generic.IDictionary<String, String> xx = xService.HttpResponseHeaders;
-                        sMailboxName = xx["X-BEServer"];
+                        sMailboxServer = xService.HttpResponseHeaders["X-BEServer"];
                     }
-                    catch (Exception exx)
+                    catch (Exception ex)
                     {
-                        ErrorString = exx.Message;
+                        ErrorString = ex.Message;
                         InsertFailedInformation(Objprofile.ProfileID, pExchDeclassificationDetail, ErrorString);
                         return;
                     }
                 }
                 // While the flag is false, the header is read only if no name was found earlier
                 // and the server major version is 14 or above.
-                if (!bIsOnPremise && sMailboxName == "" && MajorVersion >= 14)
+                if (!bIsExchangeOnline && sMailboxServer == "" && MajorVersion >= 14)
                 {
                     try
                     {
-                        System.Collections.Generic.IDictionary<String, String> xx = xService.HttpResponseHeaders;
-                        sMailboxName = xx["X-BEServer"];
+                        sMailboxServer = xService.HttpResponseHeaders["X-BEServer"];
                     }
-                    catch (Exception exx)
+                    catch (Exception ex)
                     {
-                        ErrorString = exx.Message;
+                        ErrorString = ex.Message;
                         InsertFailedInformation(Objprofile.ProfileID, pExchDeclassificationDetail, ErrorString);
                         return;
                     }
@@ -313,12 +305,9 @@ namespace DDCExchangeMB
 
                 // With no mailbox server name, nothing can be declassified, so every row is marked
                 // failed with the same message.
-                if (sMailboxName == "")
+                if (sMailboxServer == "")
                 {
-                    string strErrorMessage = string.Empty;
-                    strErrorMessage = "The server is not operational.";
-
-                    this.ErrorString = strErrorMessage;
+                    this.ErrorString = "The server is not operational.";
 
                     InsertFailedInformation(Objprofile.ProfileID, pExchDeclassificationDetail, ErrorString);
 
@@ -334,15 +323,14 @@ namespace DDCExchangeMB
                     string sStatusMessage = "";
                     int iStatuscount = 0;
                     List<ExchDeclassificationDetail> lstExchMatchedResultSet = new List<ExchDeclassificationDetail>();
-                    var itemsGroupedByMailPath = classificationGroup.ToList().GroupBy(x => x.GUID);
-                    var c = itemsGroupedByMailPath.Count();
-                    foreach (IGrouping<string, ExchDeclassificationDetail> grpbyMailPath in itemsGroupedByMailPath)
+                    var itemsGroupedByGuid = classificationGroup.ToList().GroupBy(x => x.GUID);
+                    foreach (IGrouping<string, ExchDeclassificationDetail> grpbyGuid in itemsGroupedByGuid)
                     {
                         // The serializer reads the pattern XML that DeClassifyMbItems returns
                         // through sXML. That XML describes what is still detected on the item.
                         XmlSerializer xmlS = new XmlSerializer(typeof(DistributionServer.PatternCollection));
 
-                        lstExchMatchedResultSet = grpbyMailPath.ToList();
+                        lstExchMatchedResultSet = grpbyGuid.ToList();
                         string strItemID = "";
                         List<string> sctypelist = new List<string>();
                         // Collects the content types being removed from this item. strItemID ends
@@ -357,7 +345,7 @@ namespace DDCExchangeMB
                         string sXML = "";
 
 
-                        if (DeClassifyMbItems(grpbyMailPath, appSetting, xService, Objprofile, objDDEngine, objtemp, ref sStatusMessage, ref sXML))
+                        if (DeClassifyMbItems(grpbyGuid, appSetting, xService, Objprofile, objDDEngine, objtemp, ref sStatusMessage, ref sXML))
                         {
                             WriteDeErrorLog("DeClassifyMbItems return true ");
 
@@ -389,7 +377,7 @@ namespace DDCExchangeMB
                                     // is only assigned after the loop. So the command that runs is
                                     // the one built on the last pass, with that pass's parameters.
                                     // Every row in the group carries the same GUID.
-                                    foreach (var MappingResult in grpbyMailPath)
+                                    foreach (var MappingResult in grpbyGuid)
                                     {
                                         StringReader stringReader = new StringReader(sXML);
                                         DistributionServer.PatternCollection xmlPatterns = (DistributionServer.PatternCollection)xmlS.Deserialize(stringReader);
@@ -469,9 +457,6 @@ namespace DDCExchangeMB
                                         // The template list is rebuilt from the distinct names,
                                         // which replaces the ";"-joined string built in the loop.
                                         sTotalTemplateNames = string.Join(" ; ", ltempItemnames);
-
-
-                                        string sMailPath = classificationGroup.Key.Replace("'", "''");
                                         string sResult = "";
                                         mcommand.Parameters.Clear();
                                         // When no pattern remains and both totals are zero, the
@@ -557,9 +542,6 @@ namespace DDCExchangeMB
                             sTotalMonitoryValue = sTotalMonitoryValue.TrimStart(new char[] { ';', ' ' });
                             sTotalRiskLevelValue = sTotalRiskLevelValue.TrimStart(new char[] { ';', ' ' });
                             sTotalTemplateNames = string.Join(" ; ", ltempItemnames);
-
-
-                            string sMailPath = classificationGroup.Key.Replace("'", "''");
                             string sResult = "";
                             List<SqlParameter> lstParameters = new List<SqlParameter>();
                             if ((sTotalPatternNames == "") && (sTotalTemplateNames == "") && (lTotalRiskLevelValue == 0) && (lTotalMonitoryValue == 0))
@@ -601,10 +583,9 @@ namespace DDCExchangeMB
             }
             catch (Exception ex)
             {
-                string strErrorMessage = ex.Message;
                 // This is the catch-all for the main body. Every row passed in is recorded with
                 // the exception message.
-                InsertFailedInformation(Objprofile.ProfileID, pExchDeclassificationDetail, strErrorMessage);
+                InsertFailedInformation(Objprofile.ProfileID, pExchDeclassificationDetail, ex.Message);
             }
             WriteErrorLog("Finish Declassification......");
         }
@@ -832,26 +813,26 @@ namespace DDCExchangeMB
 
             try
             {
-                string[] Dts = File.ReadAllLines(DataBaseInfoPath, Encoding.Unicode);
+                string[] DBInfo = File.ReadAllLines(DataBaseInfoPath, Encoding.Unicode);
 
-                if (Dts.Length > 5)
+                if (DBInfo.Length > 5)
                 {
                     m_DBInfo = new DataAccessLayer.DatabaseInfo();
-                    m_DBInfo.ServerName = Dts[1];
+                    m_DBInfo.ServerName = DBInfo[1];
 
                     m_DBInfo.WindowsAuthentication = true;
 
                     // An auth flag of 0 selects SQL authentication; any other integer keeps
                     // Windows authentication. A non-numeric flag throws, is logged, and returns
                     // false.
-                    if (int.Parse(Dts[2]) == 0)
+                    if (int.Parse(DBInfo[2]) == 0)
                     {
                         m_DBInfo.WindowsAuthentication = false;
-                        m_DBInfo.UserName = Dts[3];
-                        m_DBInfo.Password = SysazoEncryption.DecryptString(Dts[4]);
+                        m_DBInfo.UserName = DBInfo[3];
+                        m_DBInfo.Password = SysazoEncryption.DecryptString(DBInfo[4]);
                     }
 
-                    m_DBInfo.DatabaseName = Dts[5];
+                    m_DBInfo.DatabaseName = DBInfo[5];
                     bReturn = true;
                 }
             }
@@ -884,7 +865,7 @@ namespace DDCExchangeMB
                 string DBname = Regex.Split(tagvalue[1], ">").LastOrDefault();
                 string UserName = Regex.Split(tagvalue[2], ">").LastOrDefault();
                 string Userpass = Regex.Split(tagvalue[3], ">").LastOrDefault();
-                string checkUA = Regex.Split(tagvalue[4], ">").LastOrDefault();
+                string authType = Regex.Split(tagvalue[4], ">").LastOrDefault();
                 if (tagvalue.Length > 3)
                 {
                     m_DBInfo = new DataAccessLayer.DatabaseInfo();
@@ -894,7 +875,7 @@ namespace DDCExchangeMB
 
                     // An auth flag of 0 means SQL authentication with a decrypted password.
                     // Otherwise Windows authentication is used and the user fields are ignored.
-                    if (int.Parse(checkUA) == 0)
+                    if (int.Parse(authType) == 0)
                     {
                         m_DBInfo.WindowsAuthentication = false;
                         m_DBInfo.UserName = UserName;
