@@ -28,22 +28,21 @@ namespace DDCExchangeMB
         /// case no start or finish message follows the first log line. All failures after that
         /// point end the run early, and the reason is left in ErrorString.
         /// </summary>
-        public void StartReclassification(Profile Objprofile, List<ExchReclassificationDetail> pExchDeclassificationDetail, string DllPath)
+        public void StartReclassification(Profile Objprofile, List<ExchReclassificationDetail> pExchReclassificationDetail, string DllPath)
         {
 
             WriteErrorLog("Start Reclassification......");
 
             int classifiedCount = 0;
 
-            if (Objprofile == null || pExchDeclassificationDetail == null) return;
+            if (Objprofile == null || pExchReclassificationDetail == null) return;
 
             try
             {
 
-                bool blnresult = false;
                 // The database settings must be loaded before anything else, because every delete
                 // and insert below builds its connection from m_DBInfo.
-                blnresult = ReadDBInfo(Objprofile);
+                bool blnresult = ReadDBInfo(Objprofile);
                 if (blnresult == false)
                 {
                     WriteErrorLog(ErrorString);
@@ -53,8 +52,8 @@ namespace DDCExchangeMB
 
                 DDEngine.DataDiscovery objDataDiscoveryForRemoteAgent = new DDEngine.DataDiscovery(Objprofile);
 
-                int nExchangeSerververVer = 4;
-                string sExchangeSerPath = String.Empty;
+                int nExchangeServerVer = (int)ExchangeVersion.Exchange2013;
+                string sServerError = String.Empty;
 
                 string sUserName = Objprofile.Dataset.Username;
 
@@ -76,13 +75,13 @@ namespace DDCExchangeMB
                 // The component name is lower-cased so that the comparison below ignores case. Any
                 // other value is treated as the cloud path.
                 string component = Objprofile.Dataset.Component.ToLower();
-                bool isExchange2016 = true;
+                bool isExchangeOnline = true;
                 string serverDetails = "";
 
 
                 if (component == "exchange onpremise")
                 {
-                    isExchange2016 = false;
+                    isExchangeOnline = false;
                     // Only the first share folder is used as the on-premises server address.
                     sExchServerPath = Objprofile.Dataset.Sharefolders[0].Server;
 
@@ -92,29 +91,27 @@ namespace DDCExchangeMB
                         // The host name is looked up over EWS with the default schema value 4
                         // first. Value 1 is tried only if that lookup finds nothing, and it is
                         // kept only if it succeeds.
-                        sServer = GetServerNameUsingEWS(sUserName, sPassword, sExchServerPath, isExchange2016, nExchangeSerververVer, ref sExchangeSerPath);
+                        sServer = GetServerNameUsingEWS(sUserName, sPassword, sExchServerPath, isExchangeOnline, nExchangeServerVer, ref sServerError);
 
                         if (sServer == "")
                         {
-                            sServer = GetServerNameUsingEWS(sUserName, sPassword, sExchServerPath, isExchange2016, 1, ref sExchangeSerPath);
+                            sServer = GetServerNameUsingEWS(sUserName, sPassword, sExchServerPath, isExchangeOnline, (int)ExchangeVersion.Exchange2010, ref sServerError);
                             if (sServer != "")
-                                nExchangeSerververVer = 1;
+                                nExchangeServerVer = (int)ExchangeVersion.Exchange2010;
                         }
 
 
                     }
                     if (sServer == "")
                     {
-                        string serverError = "";
-                        serverError = "The server is not operational.";
-                        ErrorString = serverError;
-                        WriteErrorLog(serverError);
+                        ErrorString = "The server is not operational.";
+                        WriteErrorLog(ErrorString);
                         return;
                     }
-                    serverDetails = GetExchangeServerDetailsUsingPs(sServer, sUserName, sPassword, false, ref sExchangeSerPath);
+                    serverDetails = GetExchangeServerDetailsUsingPs(sServer, sUserName, sPassword, false, ref sServerError);
                     // PowerShell returned no details and left no error text, so the failure is
                     // reported as a PowerShell version problem rather than a server problem.
-                    if (serverDetails == "" && sExchangeSerPath == "")
+                    if (serverDetails == "" && sServerError == "")
                     {
                         ErrorString = "Please update the version of powershell.";
                         return;
@@ -122,21 +119,21 @@ namespace DDCExchangeMB
 
                     if (serverDetails == "")
                     {
-                        // When PowerShell fails, sExchangeSerPath holds its error text rather than
-                        // a path. The text is matched to a shorter user-facing message, and
-                        // anything unmatched falls back to the services message.
-                        if (sExchangeSerPath != "")
+                        // When PowerShell fails, sServerError holds its error text. The text is
+                        // matched to a shorter user-facing message, and anything unmatched falls back
+                        // to the services message.
+                        if (sServerError != "")
                         {
-                            if (sExchangeSerPath.StartsWith("The response received from the service didn't contain valid XML", StringComparison.OrdinalIgnoreCase))
+                            if (sServerError.StartsWith("The response received from the service didn't contain valid XML", StringComparison.OrdinalIgnoreCase))
                             {
                                 ErrorString = "Please make sure all exchange server services are running.";
                             }
-                            else if (sExchangeSerPath.Contains("The user name or password is incorrect."))
+                            else if (sServerError.Contains("The user name or password is incorrect."))
                             {
                                 ErrorString = "The user name or password is incorrect";
 
                             }
-                            else if (sExchangeSerPath.Contains("configuration for accessing the computer is correct"))
+                            else if (sServerError.Contains("configuration for accessing the computer is correct"))
                             {
                                 ErrorString = "The server is not operational.";
                             }
@@ -159,7 +156,7 @@ namespace DDCExchangeMB
                     {
                         if (arrDetailsOfExchange[1].Length > 2)
                         {
-                            nExchangeSerververVer = GetExchangeServerSchema(Convert.ToInt32(arrDetailsOfExchange[1].Substring(0, arrDetailsOfExchange[1].Length - 2)));
+                            nExchangeServerVer = GetExchangeServerSchema(Convert.ToInt32(arrDetailsOfExchange[1].Substring(0, arrDetailsOfExchange[1].Length - 2)));
                         }
                     }
                 }
@@ -185,7 +182,7 @@ namespace DDCExchangeMB
                 {
                     // Logon failures are mapped to friendlier messages in ErrorString, but the raw
                     // exception message is what gets logged.
-                    frmTempConnection.OnstartLogon(sUserName, sPassword, sExchServerPath, nExchangeSerververVer);
+                    frmTempConnection.OnstartLogon(sUserName, sPassword, sExchServerPath, nExchangeServerVer);
                 }
                 catch (Exception ex)
                 {
@@ -204,19 +201,18 @@ namespace DDCExchangeMB
                     return;
                 }
                 service = frmTempConnection.CurrentService;
-                int avalaibleServerVersion = service.ServerInfo.MajorVersion;
+                int availableServerVersion = service.ServerInfo.MajorVersion;
 
                 settings = frmTempConnection.CurrentAppSettings;
                 // For the cloud, the back-end server name is read from the X-BEServer response
                 // header. If the header is absent, the indexer throws, and the run ends with that
                 // message.
-                if (isExchange2016)
+                if (isExchangeOnline)
                 {
                     try
                     {
 
-                        IDictionary<String, String> httpHeaders = service.HttpResponseHeaders;
-                        sServer = httpHeaders["X-BEServer"];
+                        sServer = service.HttpResponseHeaders["X-BEServer"];
 
                     }
                     catch (Exception ex)
@@ -228,12 +224,11 @@ namespace DDCExchangeMB
                 }
                 // On-premises, the header is consulted only when the host lookup left no name and
                 // the server's major version is 14 or later.
-                if (!isExchange2016 && sServer == "" && avalaibleServerVersion >= 14)
+                if (!isExchangeOnline && sServer == "" && availableServerVersion >= 14)
                 {
                     try
                     {
-                        IDictionary<String, String> httpHeaders = service.HttpResponseHeaders;
-                        sServer = httpHeaders["X-BEServer"];
+                        sServer = service.HttpResponseHeaders["X-BEServer"];
 
                     }
                     catch (Exception ex)
@@ -247,16 +242,14 @@ namespace DDCExchangeMB
                 // Classification cannot proceed without a server name, so the run stops here.
                 if (sServer == "")
                 {
-                    string serverError = "";
-                    serverError = "The server is not operational.";
-                    ErrorString = serverError;
+                    ErrorString = "The server is not operational.";
                     return;
                 }
 
                 // Items are grouped by mail path and then by GUID. Each GUID group is reclassified
                 // once and its rows are deleted in one batch. The counter and the error message
                 // are reset for each path.
-                foreach (var classificationGroup in pExchDeclassificationDetail.ToList().GroupBy(x => x.MailPath))
+                foreach (var classificationGroup in pExchReclassificationDetail.ToList().GroupBy(x => x.MailPath))
                 {
                     string reclassifyErrorMsg = "";
                     classifiedCount = 0;
@@ -433,7 +426,7 @@ namespace DDCExchangeMB
         /// All rows share the same message and timestamp format. Any exception is logged and
         /// swallowed, so a failed insert does not end the run.
         /// </summary>
-        public void InsertReItemFailedInformation(int iProfileID, List<ExchReclassificationDetail> pExchDeclassificationDetail, string ErrorMSG)
+        public void InsertReItemFailedInformation(int iProfileID, List<ExchReclassificationDetail> pExchReclassificationDetail, string ErrorMSG)
         {
             try
             {
@@ -460,7 +453,7 @@ namespace DDCExchangeMB
                             // The command is reused for each GUID, so its parameters are cleared
                             // each time. Without this, the second insert would fail on duplicate
                             // parameter names.
-                            foreach (var guidGroup in pExchDeclassificationDetail.ToList().GroupBy(x => x.GUID))
+                            foreach (var guidGroup in pExchReclassificationDetail.ToList().GroupBy(x => x.GUID))
                             {
                                 ExchReclassificationDetail classificationGroup = guidGroup.FirstOrDefault();
                                 cmdText = "";
@@ -556,12 +549,12 @@ namespace DDCExchangeMB
                                 SQLcommand.Parameters.AddWithValue("@ErrorMessage", ErrorMSG ?? string.Empty);
                                 SQLcommand.Parameters.AddWithValue("@ErrorTime", errorTime);
                                 SQLcommand.Parameters.AddWithValue("@Criticality", "");
-                                SQLcommand.Parameters.AddWithValue("@ExchangeServer", (object)classificationGroup.ExchangeServer ?? string.Empty);
+                                SQLcommand.Parameters.AddWithValue("@ExchangeServer", classificationGroup.ExchangeServer ?? string.Empty);
                                 SQLcommand.Parameters.AddWithValue("@ProfileId", iProfileID);
-                                SQLcommand.Parameters.AddWithValue("@ItemGUID", (object)classificationGroup.GUID ?? string.Empty);
+                                SQLcommand.Parameters.AddWithValue("@ItemGUID", classificationGroup.GUID ?? string.Empty);
                                 SQLcommand.Parameters.AddWithValue("@Subject", classificationGroup.Subject.Replace("LEP_SYML", "<").Replace("LEP_SYMG", ">"));
                                 SQLcommand.Parameters.AddWithValue("@MailboxName", classificationGroup.MailBoxName.Replace("LEP_SYML", "<").Replace("LEP_SYMG", ">"));
-                                SQLcommand.Parameters.AddWithValue("@ReservedDateTime", (object)classificationGroup.ReceiveDate ?? string.Empty);
+                                SQLcommand.Parameters.AddWithValue("@ReservedDateTime", classificationGroup.ReceiveDate ?? string.Empty);
 
                                 SQLcommand.CommandText = cmdText;
 
