@@ -46,7 +46,7 @@ namespace DDCExchangeMB
                 string Temppath = directory + @"/DDCModule/ExchCache/TempFileServer/" + ProfileName + @"/Failed";
                 // This points at the Failed folder, so the sweep below moves files out of the same
                 // folder the new file was just written to.
-                string successFolderPath = directory + @"/DDCModule/ExchCache/" + ProfileName + @"/Failed";
+                string DispatchFailedFolderPath = directory + @"/DDCModule/ExchCache/" + ProfileName + @"/Failed";
 
                 if (!Directory.Exists(failedFolderPath))
                 {
@@ -71,9 +71,9 @@ namespace DDCExchangeMB
                 // written above.
                 try
                 {
-                    if (Directory.Exists(successFolderPath))
+                    if (Directory.Exists(DispatchFailedFolderPath))
                     {
-                        DirectoryInfo errorfileDirectoryInfo = new DirectoryInfo(successFolderPath);
+                        DirectoryInfo errorfileDirectoryInfo = new DirectoryInfo(DispatchFailedFolderPath);
                         FileInfo[] fileInfoList = errorfileDirectoryInfo.GetFiles("*" + extension);
                         // Files are ordered oldest first, so LastOrDefault below is the newest
                         // file. Count > 0 is checked before that call, so it is never null.
